@@ -1,0 +1,17 @@
+namespace Calbelia.Windows.COMDefinition {
+	public class COMConst {
+		public COMConst() {
+		}
+
+		public enum HRESULT : int {
+			E_PENDING = -2147483638,
+			E_NOTIMPL = -2147467262,
+			S_FALSE = 1,
+			S_OK = 0,
+		}
+
+		public enum VARIANT : byte {
+			LPSTR = 31,
+		}
+	}
+}
