@@ -346,6 +346,30 @@ namespace Calbelia.Pen.MyPenDocuments
 			return 0;
 		}
 
+		// Each column's title and description, in ColumOrder.
+		private static readonly string[,] ColumnTexts = {
+			{ ColumText.StatusTitle, ColumText.StatusDescription },
+			{ ColumText.LastRuleTitle, ColumText.LastRuleDescription },
+			{ ColumText.ToTitle, ColumText.ToDescription },
+			{ ColumText.SubjectTitle, ColumText.SubjectDescription },
+			{ ColumText.ActivityTitle, ColumText.ActivityDescription },
+			{ ColumText.CreationDateTitle, ColumText.CreationDateDescription },
+		};
+
+		int IColumnProvider.GetColumnInfo(uint dwIndex, out SHCOLUMNINFO psci)
+		{
+			psci = new SHCOLUMNINFO();
+			if (dwIndex >= ColumnTexts.GetLength(0))
+				return (int)COMConst.HRESULT.S_FALSE;
+			psci.scid.fmtid = new Guid(guidval);
+			psci.scid.pid = dwIndex;
+			psci.vt = (ushort)COMConst.VARIANT.LPSTR;
+			psci.fmt = 0; // LVCFMT_LEFT
+			psci.wszTitle = LResManager.GetString(UIPackage.PackageShellExt, ColumnTexts[dwIndex, 0]);
+			psci.wszDescription = LResManager.GetString(UIPackage.PackageShellExt, ColumnTexts[dwIndex, 1]);
+			return (int)COMConst.HRESULT.S_OK;
+		}
+
 		int IColumnProvider.GetItemData(IntPtr pscid, IntPtr pscd, IntPtr pvarData)
 		{
 			try

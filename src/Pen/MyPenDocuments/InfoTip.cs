@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Calbelia.Windows.COMClasses;
 using Calbelia.ShellExt;
-using Calbelia.Windows.Security;
+using IObjectSafety = Calbelia.Windows.Security.IObjectSafety;
 using Calbelia.Pen.Utils;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -35,6 +35,24 @@ namespace Calbelia.Pen.MyPenDocuments {
 
 		public static ActionHelper theActions = new ActionHelper();
 		public static ActivityHelper theActivities = new ActivityHelper();
+
+		public InfoTip(){
+			Status = LResManager.GetString(UIPackage.InfoTip, "Status");
+			To = LResManager.GetString(UIPackage.InfoTip, "To");
+			Subject = LResManager.GetString(UIPackage.InfoTip, "Subject");
+			Activity = LResManager.GetString(UIPackage.InfoTip, "Activity");
+			DueDate = LResManager.GetString(UIPackage.InfoTip, "DueDate");
+			StartDate = LResManager.GetString(UIPackage.InfoTip, "StartDate");
+			StartTime = LResManager.GetString(UIPackage.InfoTip, "StartTime");
+			EndTime = LResManager.GetString(UIPackage.InfoTip, "EndTime");
+			Reminder = LResManager.GetString(UIPackage.InfoTip, "Reminder");
+			PenNumber = LResManager.GetString(UIPackage.InfoTip, "PenNumber");
+			LastRule = LResManager.GetString(UIPackage.InfoTip, "LastRule");
+			CreationDate = LResManager.GetString(UIPackage.InfoTip, "CreationDate");
+			ModificationDate = LResManager.GetString(UIPackage.InfoTip, "ModificationDate");
+			LastSynchro = LResManager.GetString(UIPackage.InfoTip, "LastSynchro");
+			Size = LResManager.GetString(UIPackage.InfoTip, "Size");
+		}
 
 		/// <summary>
 		/// In short HTML every line, including the last, is prefixed with "&lt;p&gt;"; in plain

@@ -315,17 +315,17 @@ namespace Calbelia.Pen.MyPenDocuments {
 				}
 				else if (ici.verb < EmbeddedTagsFirstId) {
 					if (thePenData.m_actionsItems[(int)PenData.ActionsList.Email].effectiveOrder == ici.verb) {
-						action = RuleConst.ActionEnum.Email;}
+						action = RuleConst.ActionEnum.SendMail;}
 					else if (thePenData.m_actionsItems[(int)PenData.ActionsList.Calendar].effectiveOrder == ici.verb) {
-						action = RuleConst.ActionEnum.Calendar;}
+						action = RuleConst.ActionEnum.Appointment;}
 					else if (thePenData.m_actionsItems[(int)PenData.ActionsList.Document].effectiveOrder == ici.verb) {
-						action = RuleConst.ActionEnum.ToDo;}
+						action = RuleConst.ActionEnum.Todo;}
 					else if (thePenData.m_actionsItems[(int)PenData.ActionsList.Word].effectiveOrder == ici.verb) {
 						action = RuleConst.ActionEnum.Word;}
 					else if (thePenData.m_actionsItems[(int)PenData.ActionsList.Clipboard].effectiveOrder == ici.verb) {
-						action = RuleConst.ActionEnum.Clipboard;}
+						action = RuleConst.ActionEnum.SaveAsImage;}
 					else if (thePenData.m_actionsItems[(int)PenData.ActionsList.Postit].effectiveOrder == ici.verb) {
-						action = RuleConst.ActionEnum.Postit;}
+						action = RuleConst.ActionEnum.PostIt;}
 				}
 				else if (thePenData.m_embeddedTagsItems[(int)PenData.EmbeddedTagsList.Anchor].effectiveOrder == ici.verb) {
 					app = "Properties.exe";

@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Linq;
+using Calbelia.Pen.Document;
+using Calbelia.Pen.Utils;
+using ExplorerHost;
+using Xunit;
+
+namespace MyPenDocuments.Tests
+{
+	public class RuleTests : Run
+	{
+		[Fact]
+		public void AbsentAttributesAreTheirDefaults()
+		{
+			string file = Write("empty.pen", "<PenDocument><History/></PenDocument>");
+			LDocument doc = new LDocument(file);
+
+			Assert.Equal(RuleConst.ActivityEnum.None, doc.EditableEmbeddedTags.Activity);
+			Assert.False(doc.EditableEmbeddedTags.Done);
+			Assert.Equal("", doc.EditableEmbeddedTags.To);
+			Assert.Equal(DateTime.MinValue, doc.EditableEmbeddedTags.CalendarDate);
+			Assert.Equal(DateTime.MinValue, doc.History.Created);
+			Assert.Empty(doc.History.Actions);
+			Assert.Equal("", doc.Paper.PenId);
+			Assert.Empty(doc.Paper.GetAreas("drawing"));
+			DateTime created, modified, synchronized;
+			RuleConst.ActionEnum last;
+			LDocument.GetHistory(file, out created, out modified, out synchronized, out last);
+			Assert.Equal(RuleConst.ActionEnum.Save, last);
+		}
+
+		[Fact]
+		public void ColumnsReadADocumentAgainWhenItChangesOnDisk()
+		{
+			string file = Write("changing.pen", "<PenDocument><EmbeddedTags Subject=\"First\"/><History><Action Id=\"Save\"/></History></PenDocument>");
+			File.SetLastWriteTime(file, new DateTime(2026, 1, 1));
+			Assert.Contains("    Subject: First", Program.Columns(new[] { file, file }));
+
+			Write("changing.pen", "<PenDocument><EmbeddedTags Subject=\"Second\" Done=\"true\"/><History><Action Id=\"Word\"/></History></PenDocument>");
+			File.SetLastWriteTime(file, new DateTime(2026, 1, 2));
+			string[] columns = Program.Columns(new[] { file }).ToArray();
+			Assert.Contains("    Subject: Second", columns);
+			Assert.Contains("    Status: Done", columns);
+			Assert.Contains("    Last action: Create a Word document", columns);
+		}
+
+		[Fact]
+		public void FileNamesWithSpacesAndQuotesReachProActionWhole()
+		{
+			string file = Path.Combine(Folder, "My \"best\" notes\\draft.pen");
+
+			Assert.Equal(new[] { "ProAction.exe [0] [5] [" + file + "]" }, Launches(() => Program.WebView("CreateToDo", new[] { file })));
+		}
+	}
+}
