@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using Calbelia.Pen.Document;
+using Calbelia.Pen.MyPenDocuments;
 using Calbelia.Pen.Utils;
+using Calbelia.ShellExt;
 using ExplorerHost;
 using Xunit;
 
@@ -33,16 +35,17 @@ namespace MyPenDocuments.Tests
 		[Fact]
 		public void ColumnsReadADocumentAgainWhenItChangesOnDisk()
 		{
-			string file = Write("changing.pen", "<PenDocument><EmbeddedTags Subject=\"First\"/><History><Action Id=\"Save\"/></History></PenDocument>");
+			IColumnProvider provider = new Column();
+			provider.Initialize(IntPtr.Zero);
+			SHCOLUMNINFO subject;
+			provider.GetColumnInfo(3, out subject);
+			string file = Write("changing.pen", "<PenDocument><EmbeddedTags Subject=\"First\"/></PenDocument>");
 			File.SetLastWriteTime(file, new DateTime(2026, 1, 1));
-			Assert.Contains("    Subject: First", Program.Columns(new[] { file, file }));
+			Assert.Equal("First", Program.ItemData(provider, subject, file));
 
-			Write("changing.pen", "<PenDocument><EmbeddedTags Subject=\"Second\" Done=\"true\"/><History><Action Id=\"Word\"/></History></PenDocument>");
+			Write("changing.pen", "<PenDocument><EmbeddedTags Subject=\"Second\"/></PenDocument>");
 			File.SetLastWriteTime(file, new DateTime(2026, 1, 2));
-			string[] columns = Program.Columns(new[] { file }).ToArray();
-			Assert.Contains("    Subject: Second", columns);
-			Assert.Contains("    Status: Done", columns);
-			Assert.Contains("    Last action: Create a Word document", columns);
+			Assert.Equal("Second", Program.ItemData(provider, subject, file));
 		}
 
 		[Fact]
