@@ -52,14 +52,9 @@ namespace MyPenDocuments.Tests
 
 	public class ContextMenuTests : Run
 	{
-		private static ShellAPI.MenuItem[] Items(int menu)
-		{
-			return ShellAPI.GetMenuItems(menu);
-		}
-
 		private static ShellAPI.MenuItem[] All(int menu)
 		{
-			return Items(menu).SelectMany(i => new[] { i }.Concat(i.SubMenu == 0 ? new ShellAPI.MenuItem[0] : All(i.SubMenu))).ToArray();
+			return ShellAPI.GetMenuItems(menu).SelectMany(i => new[] { i }.Concat(i.SubMenu == 0 ? new ShellAPI.MenuItem[0] : All(i.SubMenu))).ToArray();
 		}
 
 		private static int Id(string text, params string[] files)
@@ -70,12 +65,12 @@ namespace MyPenDocuments.Tests
 		[Fact]
 		public void MenuOfOneDocument()
 		{
-			ShellAPI.MenuItem[] items = Items(Program.OpenMenu(new[] { Budget }).Handle);
+			ShellAPI.MenuItem[] items = ShellAPI.GetMenuItems(Program.OpenMenu(new[] { Budget }).Handle);
 
 			Assert.Equal(new[] { "Open", null, "Actions", null, "Properties", null, "Save", null }, items.Select(i => i.Text));
 			Assert.Equal(new[] { "Send by e-mail", "Create an appointment", "Create a to-do", "Save as image" },
-				Items(items[2].SubMenu).Select(i => i.Text));
-			ShellAPI.MenuItem[] properties = Items(items[4].SubMenu);
+				ShellAPI.GetMenuItems(items[2].SubMenu).Select(i => i.Text));
+			ShellAPI.MenuItem[] properties = ShellAPI.GetMenuItems(items[4].SubMenu);
 			Assert.Equal("Edit properties...", properties[0].Text);
 			Assert.True(properties[1].Separator);
 			Assert.Contains(properties, i => i.Grayed && i.Text == "Subject: Budget");
@@ -86,10 +81,10 @@ namespace MyPenDocuments.Tests
 		public void MenuOfTwoDocuments()
 		{
 			Program.Setup("Word", "PostIt");
-			ShellAPI.MenuItem[] items = Items(Program.OpenMenu(new[] { Budget, Shopping }).Handle);
+			ShellAPI.MenuItem[] items = ShellAPI.GetMenuItems(Program.OpenMenu(new[] { Budget, Shopping }).Handle);
 
 			Assert.Equal(new[] { "Open", null, "Actions", null, "Merge", null }, items.Select(i => i.Text));
-			Assert.Equal(new[] { "Create a Word document", "Create a sticky note", "Save as image" }, Items(items[2].SubMenu).Select(i => i.Text));
+			Assert.Equal(new[] { "Create a Word document", "Create a sticky note", "Save as image" }, ShellAPI.GetMenuItems(items[2].SubMenu).Select(i => i.Text));
 		}
 
 		[Theory]

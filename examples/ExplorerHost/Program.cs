@@ -34,11 +34,11 @@ namespace ExplorerHost
 				case "setup": lines = Setup(rest); break;
 				case "register": lines = Register(true); break;
 				case "unregister": lines = Register(false); break;
-				case "menu": lines = PrintMenu(OpenMenu(rest), ""); break;
+				case "menu": lines = PrintMenu(OpenMenu(rest).Handle, ""); break;
 				case "invoke": Invoke(int.Parse(rest[0]), rest.Skip(1).ToArray()); lines = new string[0]; break;
 				case "infotip": lines = new[] { InfoTip(rest[0]) }; break;
 				case "columns": lines = Columns(rest); break;
-				case "details": lines = ShowDetails(rest[0]); break;
+				case "details": ShowDetails(rest[0]); lines = new string[0]; break;
 				case "webview": lines = WebView(rest[0], rest.Skip(1).ToArray()); break;
 				default:
 					Console.WriteLine("usage: ExplorerHost.exe setup [SERVICE...] | register | unregister | menu FILE... | invoke ID FILE... | "
@@ -141,13 +141,13 @@ namespace ExplorerHost
 		}
 
 		/// <summary>Each item: its id, its text, greyed or not; a submenu's items indented below it.</summary>
-		public static IEnumerable<string> PrintMenu(OpenedMenu menu, string indent)
+		public static IEnumerable<string> PrintMenu(int menu, string indent)
 		{
-			foreach (ShellAPI.MenuItem item in ShellAPI.GetMenuItems(menu.Handle))
+			foreach (ShellAPI.MenuItem item in ShellAPI.GetMenuItems(menu))
 			{
 				yield return item.Separator ? indent + "----" : string.Format("{0}{1,3} {2}{3}", indent, item.Id, item.Text, item.Grayed ? " (greyed)" : "");
 				if (item.SubMenu != 0)
-					foreach (string line in PrintMenu(new OpenedMenu { Handle = item.SubMenu }, indent + "    "))
+					foreach (string line in PrintMenu(item.SubMenu, indent + "    "))
 						yield return line;
 			}
 		}
@@ -233,7 +233,7 @@ namespace ExplorerHost
 		}
 
 		/// <summary>The web view's control showing the file, in a window, until it is closed.</summary>
-		public static IEnumerable<string> ShowDetails(string file)
+		public static void ShowDetails(string file)
 		{
 			Details details = new Details();
 			bool shown = details.ShowDetailsView(Path.GetFullPath(file));
@@ -242,7 +242,6 @@ namespace ExplorerHost
 			window.Controls.Add(details);
 			Console.WriteLine("shown: " + shown);
 			Application.Run(window);
-			return new string[0];
 		}
 
 		/// <summary>The shell's folder items as the web view's script hands them in: Count, Item(i), each item's Path.</summary>
