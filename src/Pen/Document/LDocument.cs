@@ -190,9 +190,15 @@ namespace Calbelia.Pen.Document
 			foreach (XmlElement stroke in e.GetElementsByTagName("Stroke"))
 			{
 				string[] points = stroke.GetAttribute("Points").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-				Strokes.Add(Array.ConvertAll(points, p => new PointF((float)LDocument.Millimetres(p.Split(',')[0]),
-					(float)LDocument.Millimetres(p.Split(',')[1]))));
+				Strokes.Add(Array.ConvertAll(points, Point));
 			}
+		}
+
+		// "x,y" in millimetres.
+		private static PointF Point(string xy)
+		{
+			string[] parts = xy.Split(',');
+			return new PointF((float)LDocument.Millimetres(parts[0]), (float)LDocument.Millimetres(parts[1]));
 		}
 
 		/// <summary>Width x height, in cm where the region is metric, else in inches.</summary>

@@ -7,9 +7,10 @@ namespace Calbelia.Pen.Utils
 		/// <summary>Starts the suite's program with the arguments, in the suite's folder.</summary>
 		public static void LaunchApp(string app, string args)
 		{
-			ProcessStartInfo start = new ProcessStartInfo(LRegManager.GetApplicationPath() + app, args);
+			string folder = LRegManager.GetApplicationPath();
+			ProcessStartInfo start = new ProcessStartInfo(folder + app, args);
 			start.UseShellExecute = false;
-			start.WorkingDirectory = LRegManager.GetApplicationPath();
+			start.WorkingDirectory = folder;
 			Process.Start(start);
 		}
 
