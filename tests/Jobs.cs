@@ -3,11 +3,14 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Calbelia.Pen.MyPenDocuments;
 using Calbelia.ShellExt;
 using ExplorerHost;
 using Xunit;
+using IObjectSafety = Calbelia.Windows.Security.IObjectSafety;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -127,9 +130,13 @@ namespace MyPenDocuments.Tests
 		}
 
 		[Fact]
-		public void ColumnListThenValuesOfAPenFileAndNoneOfAnother()
+		public async Task ColumnListThenValuesOfAPenFileAndNoneOfAnother()
 		{
 			string other = Write("notes.txt", "not a pen document");
+			string broken = Write("broken.pen", "not XML");
+			Task<string[]> values = Task.Run(() => Program.Columns(new[] { Budget, other, broken }).ToArray());
+			// A column handler that waits on a message box holds the shell's thread.
+			Assert.Same(values, await Task.WhenAny(values, Task.Delay(TimeSpan.FromSeconds(60))));
 
 			Assert.Equal(new[] { "column 0: Status (Whether the pen document is done or a draft)",
 				"column 1: Last action (The last action done with the pen document)", "column 2: To (Whom the pen document is for)",
@@ -138,7 +145,9 @@ namespace MyPenDocuments.Tests
 				"Budget.pen", "    Status: Draft", "    Last action: Send by e-mail", "    To: anne@example.com", "    Subject: Budget",
 				"    Activity: E-mail", "    Created: " + new DateTime(2026, 12, 1, 10, 0, 0),
 				"notes.txt", "    Status: S_FALSE", "    Last action: S_FALSE", "    To: S_FALSE", "    Subject: S_FALSE",
-				"    Activity: S_FALSE", "    Created: S_FALSE" }, Program.Columns(new[] { Budget, other }));
+				"    Activity: S_FALSE", "    Created: S_FALSE",
+				"broken.pen", "    Status: S_FALSE", "    Last action: S_FALSE", "    To: S_FALSE", "    Subject: S_FALSE",
+				"    Activity: S_FALSE", "    Created: S_FALSE" }, await values);
 		}
 	}
 
@@ -155,6 +164,24 @@ namespace MyPenDocuments.Tests
 				Assert.True(details.ShowDetailsView(Budget));
 				Assert.True(details.ShowDetailsView(image));
 				Assert.False(details.ShowDetailsView(Write("notes.txt", "text")));
+				string broken = Write("broken.jpg", "not an image");
+				Assert.False(details.ShowDetailsView(broken));
+				using (new FileStream(broken, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+			}
+		}
+
+		[Fact]
+		public void ScriptedObjectsClaimNoSafetyAndRefuseToBeMarkedSafe()
+		{
+			Guid dispatch = new Guid("00020400-0000-0000-C000-000000000046");
+			foreach (object created in new object[] { new Activity(), new Details(), new InfoTip() })
+			{
+				IObjectSafety safety = (IObjectSafety)Marshal.GetObjectForIUnknown(Marshal.GetIUnknownForObject(created));
+				uint supported = 3, enabled = 3;
+				Assert.Equal(0, safety.GetInterfaceSafetyOptions(ref dispatch, ref supported, ref enabled));
+				Assert.Equal(new uint[] { 0, 0 }, new[] { supported, enabled });
+				Assert.Equal(unchecked((int)0x80004005), safety.SetInterfaceSafetyOptions(ref dispatch, 1, 1));
+				Assert.Equal(0, safety.SetInterfaceSafetyOptions(ref dispatch, 1, 0));
 			}
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Calbelia.Pen.Document;
 using Calbelia.Pen.MyPenDocuments;
 using Calbelia.Pen.Utils;
@@ -39,6 +40,7 @@ namespace MyPenDocuments.Tests
 			provider.Initialize(IntPtr.Zero);
 			SHCOLUMNINFO subject;
 			provider.GetColumnInfo(3, out subject);
+			Assert.Equal((ushort)VarEnum.VT_LPSTR, subject.vt);
 			string file = Write("changing.pen", "<PenDocument><EmbeddedTags Subject=\"First\"/></PenDocument>");
 			File.SetLastWriteTime(file, new DateTime(2026, 1, 1));
 			Assert.Equal("First", Program.ItemData(provider, subject, file));

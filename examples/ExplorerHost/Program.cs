@@ -219,10 +219,10 @@ namespace ExplorerHost
 
 		public static string ItemData(IColumnProvider provider, SHCOLUMNINFO column, string file)
 		{
-			IntPtr id = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SHCOLUMNINFO)));
+			IntPtr id = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SHCOLUMNID)));
 			IntPtr data = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SHCOLUMNDATA)));
 			IntPtr value = Marshal.AllocHGlobal(32);
-			Marshal.StructureToPtr(column, id, false);
+			Marshal.StructureToPtr(column.scid, id, false);
 			Marshal.StructureToPtr(new SHCOLUMNDATA { pwszExt = Path.GetExtension(file), wszFile = file }, data, false);
 			int result = provider.GetItemData(id, data, value);
 			string text = result == 0 ? (string)Marshal.GetObjectForNativeVariant(value) : "S_FALSE";

@@ -12,8 +12,8 @@ namespace Calbelia.Windows
 		[ComImport, Guid("cb5bdc81-93c1-11cf-8f20-00805f2cd064"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 		public interface IObjectSafety
 		{
-			[PreserveSig]void GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions);
-			[PreserveSig]void SetInterfaceSafetyOptions(ref Guid riid, ref uint dwOptionSetMask, ref uint dwEnabledOptions);
+			[PreserveSig]int GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions);
+			[PreserveSig]int SetInterfaceSafetyOptions(ref Guid riid, uint dwOptionSetMask, uint dwEnabledOptions);
 		}
 	}
 }

@@ -79,12 +79,18 @@ namespace Calbelia.Pen.MyPenDocuments
 			}
 		}
 		#region IObjectSafety
-		void IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions)
+		// Not safe for untrusted script: its members start programs with the arguments given and
+		// write into the folders named. So it claims no option, and refuses to have one enabled.
+		int IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions)
 		{
+			pdwSupportedOptions = 0;
+			pdwEnabledOptions = 0;
+			return (int)COMConst.HRESULT.S_OK;
 		}
 
-		void IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, ref uint dwOptionSetMask, ref uint dwEnabledOptions)
+		int IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, uint dwOptionSetMask, uint dwEnabledOptions)
 		{
+			return (dwOptionSetMask & dwEnabledOptions) == 0 ? (int)COMConst.HRESULT.S_OK : (int)COMConst.HRESULT.E_FAIL;
 		}
 		#endregion
 
@@ -119,7 +125,7 @@ namespace Calbelia.Pen.MyPenDocuments
 
 		public bool IsWindowsXP { get {  
 			return	Environment.OSVersion.Platform == PlatformID.Win32NT 
-										&& (Environment.OSVersion.Version.Minor>0);
+										&& (Environment.OSVersion.Version >= new Version(5, 1));
 		} }
 		#endregion
 
@@ -330,8 +336,10 @@ namespace Calbelia.Pen.MyPenDocuments
 			if( Environment.OSVersion.Platform == PlatformID.Win32NT )
 			{
 				RegistryKey rkClass = Registry.ClassesRoot;
-				if( rkClass.OpenSubKey( REG_COLUMN ) != null )
+				RegistryKey rkColumn = rkClass.OpenSubKey( REG_COLUMN );
+				if( rkColumn != null )
 				{
+					rkColumn.Close();
 					rkClass.DeleteSubKey( REG_COLUMN );
 				}
 				ShellAPI.RemoveShellExtApprovale( guidval );
@@ -374,11 +382,11 @@ namespace Calbelia.Pen.MyPenDocuments
 		{
 			try
 			{
-				SHCOLUMNINFO scio = (SHCOLUMNINFO) Marshal.PtrToStructure(pscid, typeof(SHCOLUMNINFO));
-				if (scio.scid.fmtid == new Guid(guidval)) 
+				SHCOLUMNID scid = (SHCOLUMNID) Marshal.PtrToStructure(pscid, typeof(SHCOLUMNID));
+				if (scid.fmtid == new Guid(guidval)) 
 				{
 					SHCOLUMNDATA struct2 = (SHCOLUMNDATA) Marshal.PtrToStructure(pscd, typeof(SHCOLUMNDATA));
-					if(struct2.pwszExt == ".pen")
+					if(struct2.pwszExt.ToLower() == ".pen")
 					{
 						// define if it is a new file
 						bool bNewfile = true;
@@ -442,7 +450,7 @@ namespace Calbelia.Pen.MyPenDocuments
 						{
 							thefile = (FileData)FilesData.GetValue(i);
 						}
-						switch ( scio.scid.pid )
+						switch ( scid.pid )
 						{
 							case (uint)Column.ColumOrder.Status:
 								Marshal.GetNativeVariantForObject( thefile.Status, pvarData );
@@ -475,7 +483,7 @@ namespace Calbelia.Pen.MyPenDocuments
 			}
 			catch(Exception e) 
 			{ 	
-				MessageBox.Show(e.ToString()); 
+				Trace.WriteLine(e.ToString()); 
 				return (int)COMConst.HRESULT.S_FALSE;
 			}
 			return (int)COMConst.HRESULT.S_OK;

@@ -34,38 +34,39 @@ namespace Calbelia.Pen.MyPenDocuments
 		{
 			try
 			{
+				if( DetailsViewPB.Image != null )
+					DetailsViewPB.Image.Dispose();
 				DetailsViewPB.Image = null;
 				if(System.IO.Path.GetExtension(pszFileName).ToLower() == ".pen".ToLower())
 				{
 					DetailsViewPB.Image = new Bitmap(DetailsViewPB.Width,DetailsViewPB.Height);
 					Graphics graphic = Graphics.FromImage(DetailsViewPB.Image);
 					Document.LDocument.GetPreview(pszFileName,ref graphic,new Rectangle(0,0,DetailsViewPB.Image.Width,DetailsViewPB.Image.Height));
+					graphic.Dispose();
 				}
-				else if( SUPPORTED.IndexOf( System.IO.Path.GetExtension(pszFileName).ToLower() ) != -1 )
+				else if( Array.IndexOf( SUPPORTED.Split(','), System.IO.Path.GetExtension(pszFileName).ToLower() ) != -1 )
 				{
-					System.IO.FileStream st = new System.IO.FileStream( pszFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read );
-					Bitmap b = new Bitmap(st);
-
-					// c'est un thumbnail ...
-					float ratioi = (float)b.Size.Width/(float)b.Size.Height;
-					float ratioo = (float)DetailsViewPB.Width / (float)DetailsViewPB.Height;
-					int widthnew,heightnew;
+					using( System.IO.FileStream st = new System.IO.FileStream( pszFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read ) )
+					using( Bitmap b = new Bitmap(st) )
+					{
+						// c'est un thumbnail ...
+						float ratioi = (float)b.Size.Width/(float)b.Size.Height;
+						float ratioo = (float)DetailsViewPB.Width / (float)DetailsViewPB.Height;
+						int widthnew,heightnew;
 					
-					if( ratioi>ratioo )
-					{
-						widthnew = DetailsViewPB.Width;
-						heightnew = (int)( DetailsViewPB.Width / ratioi );
-					}
-					else
-					{
-						heightnew = DetailsViewPB.Height;
-						widthnew = (int)( DetailsViewPB.Height * ratioi );
-					}
+						if( ratioi>ratioo )
+						{
+							widthnew = DetailsViewPB.Width;
+							heightnew = (int)( DetailsViewPB.Width / ratioi );
+						}
+						else
+						{
+							heightnew = DetailsViewPB.Height;
+							widthnew = (int)( DetailsViewPB.Height * ratioi );
+						}
 
-					DetailsViewPB.Image = b.GetThumbnailImage(widthnew,heightnew,null,IntPtr.Zero);
-
-					st.Close();
-					b = null;
+						DetailsViewPB.Image = b.GetThumbnailImage(widthnew,heightnew,null,IntPtr.Zero);
+					}
 				}
 				return DetailsViewPB.Image!=null;
 			}
@@ -102,12 +103,18 @@ namespace Calbelia.Pen.MyPenDocuments
 
 		#endregion
 		#region IObjectSafety
-		void IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions)
+		// Not safe for untrusted script: it opens the file that it is given. So it claims no option,
+		// and refuses to have one enabled.
+		int IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions)
 		{
+			pdwSupportedOptions = 0;
+			pdwEnabledOptions = 0;
+			return (int)COMConst.HRESULT.S_OK;
 		}
 
-		void IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, ref uint dwOptionSetMask, ref uint dwEnabledOptions)
+		int IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, uint dwOptionSetMask, uint dwEnabledOptions)
 		{
+			return (dwOptionSetMask & dwEnabledOptions) == 0 ? (int)COMConst.HRESULT.S_OK : (int)COMConst.HRESULT.E_FAIL;
 		}
 
 		#endregion

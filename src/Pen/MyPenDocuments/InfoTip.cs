@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Calbelia.Windows.COMClasses;
+using Calbelia.Windows.COMDefinition;
 using Calbelia.ShellExt;
 using IObjectSafety = Calbelia.Windows.Security.IObjectSafety;
 using Calbelia.Pen.Utils;
@@ -150,7 +151,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 						header += this.AddLines(this.PenNumber + thedoc.Paper.PenId, shortHTML);
 
 					// Reads the last history action; the list must hold at least one entry, or the
-					// index is -1 and the catch below shows the exception.
+					// index is -1 and the catch below writes the exception.
 					if (thedoc.History.Actions[thedoc.History.Actions.Count - 1].Id != RuleConst.ActionEnum.Save)
 						header += this.AddLines(this.LastRule + theActions.GetActionText(thedoc.History.Actions[thedoc.History.Actions.Count - 1].Id), shortHTML);
 
@@ -177,9 +178,9 @@ namespace Calbelia.Pen.MyPenDocuments {
 					header += this.AddLastLines(this.Size + thedoc.Paper.Areas.Area(areasdrawing[0]).GetSizeUsingRegionalOptions(), shortHTML);
 			
 			}catch(Exception e){
-				// Any failure shows the exception and returns whatever lines were built so far,
-				// possibly an empty string.
-				MessageBox.Show(e.ToString());}
+				// Any failure writes the exception to the debug output, not a box that would hold
+				// the shell, and returns whatever lines were built so far, possibly an empty string.
+				System.Diagnostics.Trace.WriteLine(e.ToString());}
 			return header;
 		}
 
@@ -194,10 +195,16 @@ namespace Calbelia.Pen.MyPenDocuments {
 			pdwFlags = 0;
 		}
 
-		void IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions){
+		// Not safe for untrusted script: it reads the file that it is given. So it claims no option,
+		// and refuses to have one enabled.
+		int IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions){
+			pdwSupportedOptions = 0;
+			pdwEnabledOptions = 0;
+			return (int)COMConst.HRESULT.S_OK;
 		}
 
-		void IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, ref uint dwOptionSetMask, ref uint dwEnabledOptions){
+		int IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, uint dwOptionSetMask, uint dwEnabledOptions){
+			return (dwOptionSetMask & dwEnabledOptions) == 0 ? (int)COMConst.HRESULT.S_OK : (int)COMConst.HRESULT.E_FAIL;
 		}
 
 		[ComRegisterFunction]
@@ -218,6 +225,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 		[ComUnregisterFunction]
 		private static void UnregisterServer(string str1){
 			ShellAPI.RemoveShellExtApprovale(guid);
+			Registry.ClassesRoot.DeleteSubKey("penfile\\shellex\\{00021500-0000-0000-c000-000000000046}", false);
 		}
 	}
 }

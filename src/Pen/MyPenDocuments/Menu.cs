@@ -76,7 +76,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 						FileInfo fi = new FileInfo(nFile.ToString());
 						// Files without the .pen extension are kept as empty strings so array
 						// positions still match the drop indices.
-						if (fi.Extension == ".pen")
+						if (fi.Extension.ToLower() == ".pen")
 							m_nFiles[i] = fi.FullName;
 						else
 							m_nFiles[i] = "";
@@ -391,6 +391,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 				key.SetValue("", "PenMenu");
 				RegistryKey key2 = key.CreateSubKey("PenMenu");
 				key2.SetValue("", guid);
+				key2.Close();
 				key.Close();
 				
 
@@ -413,6 +414,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 		[ComUnregisterFunction]
 		private static void UnregisterServer(string str1){
 			ShellAPI.RemoveShellExtApprovale(guid);
+			Registry.ClassesRoot.DeleteSubKey("PenFile\\shellex\\ContextMenuHandlers\\PenMenu", false);
 		}
 		#endregion RegAndUnreg
 	}
