@@ -12,6 +12,7 @@ using Calbelia.Pen.RuleManager;
 using Calbelia.ShellExt;
 using Calbelia.Windows.COMDefinition;
 using IObjectSafety = Calbelia.Windows.Security.IObjectSafety;
+using Security = Calbelia.Windows.Security;
 
 
 namespace Calbelia.Pen.MyPenDocuments
@@ -80,17 +81,15 @@ namespace Calbelia.Pen.MyPenDocuments
 		}
 		#region IObjectSafety
 		// Not safe for untrusted script: its members start programs with the arguments given and
-		// write into the folders named. So it claims no option, and refuses to have one enabled.
+		// write into the folders named.
 		int IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions)
 		{
-			pdwSupportedOptions = 0;
-			pdwEnabledOptions = 0;
-			return (int)COMConst.HRESULT.S_OK;
+			return Security.GetNoSafetyOptions(ref pdwSupportedOptions, ref pdwEnabledOptions);
 		}
 
 		int IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, uint dwOptionSetMask, uint dwEnabledOptions)
 		{
-			return (dwOptionSetMask & dwEnabledOptions) == 0 ? (int)COMConst.HRESULT.S_OK : (int)COMConst.HRESULT.E_FAIL;
+			return Security.RefuseSafetyOptions(dwOptionSetMask, dwEnabledOptions);
 		}
 		#endregion
 

@@ -7,6 +7,7 @@ using Calbelia.Windows.COMClasses;
 using Calbelia.Windows.COMDefinition;
 using Calbelia.ShellExt;
 using IObjectSafety = Calbelia.Windows.Security.IObjectSafety;
+using Security = Calbelia.Windows.Security;
 
 namespace Calbelia.Pen.MyPenDocuments
 {
@@ -103,18 +104,15 @@ namespace Calbelia.Pen.MyPenDocuments
 
 		#endregion
 		#region IObjectSafety
-		// Not safe for untrusted script: it opens the file that it is given. So it claims no option,
-		// and refuses to have one enabled.
+		// Not safe for untrusted script: it opens the file that it is given.
 		int IObjectSafety.GetInterfaceSafetyOptions(ref Guid riid, ref uint pdwSupportedOptions, ref uint pdwEnabledOptions)
 		{
-			pdwSupportedOptions = 0;
-			pdwEnabledOptions = 0;
-			return (int)COMConst.HRESULT.S_OK;
+			return Security.GetNoSafetyOptions(ref pdwSupportedOptions, ref pdwEnabledOptions);
 		}
 
 		int IObjectSafety.SetInterfaceSafetyOptions(ref Guid riid, uint dwOptionSetMask, uint dwEnabledOptions)
 		{
-			return (dwOptionSetMask & dwEnabledOptions) == 0 ? (int)COMConst.HRESULT.S_OK : (int)COMConst.HRESULT.E_FAIL;
+			return Security.RefuseSafetyOptions(dwOptionSetMask, dwEnabledOptions);
 		}
 
 		#endregion
