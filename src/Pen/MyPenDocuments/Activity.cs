@@ -197,13 +197,13 @@ namespace Calbelia.Pen.MyPenDocuments
 		}
 		#region ShellExt
 		[ComRegisterFunction]
-		private static void RegisterServer(string str1)
+		private static void RegisterServer(string registryKey)
 		{
 			ShellAPI.ApproveShellExt(guidval, "Penfile Actions");
 		}
 
 		[ComUnregisterFunction]
-		private static void UnregisterServer(string str1)
+		private static void UnregisterServer(string registryKey)
 		{
 			ShellAPI.RemoveShellExtApprovale(guidval);
 		}
@@ -311,7 +311,7 @@ namespace Calbelia.Pen.MyPenDocuments
 
 
 		[ComRegisterFunction]
-		private static void RegisterServer(string str1)
+		private static void RegisterServer(string registryKey)
 		{
 			try
 			{
@@ -330,7 +330,7 @@ namespace Calbelia.Pen.MyPenDocuments
 		}
 
 		[ComUnregisterFunction]
-		private static void UnregisterServer(string str1)
+		private static void UnregisterServer(string registryKey)
 		{
 			if( Environment.OSVersion.Platform == PlatformID.Win32NT )
 			{
@@ -384,15 +384,15 @@ namespace Calbelia.Pen.MyPenDocuments
 				SHCOLUMNID scid = (SHCOLUMNID) Marshal.PtrToStructure(pscid, typeof(SHCOLUMNID));
 				if (scid.fmtid == new Guid(guidval)) 
 				{
-					SHCOLUMNDATA struct2 = (SHCOLUMNDATA) Marshal.PtrToStructure(pscd, typeof(SHCOLUMNDATA));
-					if(struct2.pwszExt.ToLower() == ".pen")
+					SHCOLUMNDATA columnData = (SHCOLUMNDATA) Marshal.PtrToStructure(pscd, typeof(SHCOLUMNDATA));
+					if(columnData.pwszExt.ToLower() == ".pen")
 					{
 						// define if it is a new file
 						bool bNewfile = true;
 						int i=0;
 						foreach(string s in theFiles.Split('\n'))
 						{
-							if (s == struct2.wszFile)
+							if (s == columnData.wszFile)
 							{
 								bNewfile = false;
 								break;
@@ -401,7 +401,7 @@ namespace Calbelia.Pen.MyPenDocuments
 						}
 						if (bNewfile)
 						{
-							theFiles+= struct2.wszFile+"\n";
+							theFiles+= columnData.wszFile+"\n";
 							FileData [] temp;
 							if (FilesData != null)
 							{
@@ -414,7 +414,7 @@ namespace Calbelia.Pen.MyPenDocuments
 							}
 							FilesData = temp;
 						}
-						DateTime lastpen = System.IO.File.GetLastWriteTime(struct2.wszFile);
+						DateTime lastpen = System.IO.File.GetLastWriteTime(columnData.wszFile);
 						FileData thefile;
 						// if new element or must update
 						if(bNewfile || ((FileData)FilesData.GetValue(i)).LastWrite!=lastpen.ToString())
@@ -429,9 +429,9 @@ namespace Calbelia.Pen.MyPenDocuments
 							DateTime LastSchedule;
 							DateTime FirstSchedule;
 							DateTime LastLocation;
-							LDocument.GetHistory( struct2.wszFile, out FirstSchedule, out LastSchedule, out LastLocation, out actionFile );
+							LDocument.GetHistory( columnData.wszFile, out FirstSchedule, out LastSchedule, out LastLocation, out actionFile );
 
-							LDocument.GetEditableEmbeddedTags( struct2.wszFile, out activity, out IsDone, out Subject, out IsForceSubject, out To, out LastSchedule, out FirstSchedule, out LastLocation );
+							LDocument.GetEditableEmbeddedTags( columnData.wszFile, out activity, out IsDone, out Subject, out IsForceSubject, out To, out LastSchedule, out FirstSchedule, out LastLocation );
 							thefile.Activity = Column.theActivities.GetActivityText( activity );
 							thefile.CreationDate = LastSchedule.ToString(); 
 							thefile.LastRule = Column.theActions.GetActionText( actionFile );
@@ -441,7 +441,7 @@ namespace Calbelia.Pen.MyPenDocuments
 								thefile.Status = LResManager.GetString( UIPackage.PackageShellExt, ColumText.StatusDraft );
 							thefile.Subject = Subject;
 							thefile.To = To;
-							thefile.Name = struct2.wszFile;
+							thefile.Name = columnData.wszFile;
 							thefile.LastWrite = lastpen.ToString();
 							FilesData[bNewfile ? FilesData.Length-1 : i] = thefile;
 						}

@@ -91,13 +91,13 @@ namespace Calbelia.Pen.MyPenDocuments
 		}
 		#region ShellExt
 		[ComRegisterFunction]
-		private static void RegisterServer(string str1)
+		private static void RegisterServer(string registryKey)
 		{
 			ShellAPI.ApproveShellExt(guidval,"Penfile Details");
 		}
 
 		[ComUnregisterFunction]
-		private static void UnregisterServer(string str1)
+		private static void UnregisterServer(string registryKey)
 		{
 			ShellAPI.RemoveShellExtApprovale(guidval);
 		}

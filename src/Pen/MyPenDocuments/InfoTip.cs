@@ -205,7 +205,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 		}
 
 		[ComRegisterFunction]
-		private static void RegisterServer(string str1){
+		private static void RegisterServer(string registryKey){
 			try{
 				ShellAPI.ApproveShellExt(guid, "Penfile Infotips");
 
@@ -220,7 +220,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 				MessageBox.Show(e.ToString());};}
 
 		[ComUnregisterFunction]
-		private static void UnregisterServer(string str1){
+		private static void UnregisterServer(string registryKey){
 			ShellAPI.RemoveShellExtApprovale(guid);
 			Registry.ClassesRoot.DeleteSubKey("penfile\\shellex\\{00021500-0000-0000-c000-000000000046}", false);
 		}

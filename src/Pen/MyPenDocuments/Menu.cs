@@ -381,7 +381,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 
 		#region RegAndUnreg
 		[ComRegisterFunction]
-		private static void RegisterServer(string str1){
+		private static void RegisterServer(string registryKey){
 			try{
 				ShellAPI.ApproveShellExt(guid, "Penfile ContextMenu");
 
@@ -412,7 +412,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 				MessageBox.Show(e.ToString());};}
 
 		[ComUnregisterFunction]
-		private static void UnregisterServer(string str1){
+		private static void UnregisterServer(string registryKey){
 			ShellAPI.RemoveShellExtApprovale(guid);
 			Registry.ClassesRoot.DeleteSubKey("PenFile\\shellex\\ContextMenuHandlers\\PenMenu", false);
 		}
