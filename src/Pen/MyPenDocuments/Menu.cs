@@ -63,15 +63,15 @@ namespace Calbelia.Pen.MyPenDocuments {
 			if (((uFlags & 0x0000000F) == CMF_NORMAL) || ((uFlags & CMF_EXPLORE) > 0)) {
 				// Passing 0xFFFFFFFF as the index makes DragQueryFile return the number of dropped
 				// files, not a name.
-				uint nBufSize = ShellAPI.DragQueryFile(m_hDrop, 0xFFFFFFFF, null, 0);
+				uint fileCount = ShellAPI.DragQueryFile(m_hDrop, 0xFFFFFFFF, null, 0);
 				StringBuilder nFile = new StringBuilder(1024);
-				m_nFiles = new string[nBufSize];
+				m_nFiles = new string[fileCount];
 				
-				for (uint i = 0; i < nBufSize; i++) {
+				for (uint i = 0; i < fileCount; i++) {
 					// The buffer is reused, so after the loop it holds the last file's path; the
 					// directory test and the properties submenu below rely on that.
-					uint a = ShellAPI.DragQueryFile(m_hDrop, i, nFile, nFile.Capacity + 1);
-					if (a > 0)
+					uint nameLength = ShellAPI.DragQueryFile(m_hDrop, i, nFile, nFile.Capacity + 1);
+					if (nameLength > 0)
 					{
 						FileInfo fi = new FileInfo(nFile.ToString());
 						// Files without the .pen extension are kept as empty strings so array
@@ -84,7 +84,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 				}
 
 				FileInfo fif = new FileInfo(nFile.ToString());
-				if ((((int)fif.Attributes) & ((int)FileAttributes.Directory)) == 0) {
+				if ((fif.Attributes & FileAttributes.Directory) == 0) {
 					MENUITEMINFO mii = new MENUITEMINFO();
 					// 48 is the MENUITEMINFO size for the 32-bit layout; the value must match the
 					// struct as marshalled.
@@ -115,7 +115,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 					}
 					// The properties submenu reads one document, so it is offered only for a
 					// single selection.
-					if (nBufSize == 1) {
+					if (fileCount == 1) {
 						InsertSeparator(hMenu, index++, idCmdFirst);
 						mii.fMask = MIIM_ID | MIIM_TYPE | MIIM_SUBMENU;
 						mii.dwTypeData = thePenData.m_items[(int)PenData.ActionList.Properties].text;
@@ -131,14 +131,14 @@ namespace Calbelia.Pen.MyPenDocuments {
 					}
 					InsertSeparator(hMenu, index++, idCmdFirst);
 					mii.fMask = MIIM_STATE | MIIM_ID | MIIM_TYPE;
-					if (nBufSize > 1) {
+					if (fileCount > 1) {
 						mii.fState = MFS_ENABLED;
 						mii.dwTypeData = thePenData.m_items[(int)PenData.ActionList.Merge].text;
 						thePenData.m_items[(int)PenData.ActionList.Merge].effectiveOrder = (uint)index;
 						mii.wID = idCmdFirst+index;
 						ShellAPI.InsertMenuItem(hMenu, (uint)(index++), 1, ref mii);
 					}
-					if (nBufSize == 1) {
+					if (fileCount == 1) {
 						mii.fState = MFS_ENABLED;
 						mii.dwTypeData = thePenData.m_items[(int)PenData.ActionList.Save].text;
 						thePenData.m_items[(int)PenData.ActionList.Save].effectiveOrder = (uint)index;
@@ -171,9 +171,8 @@ namespace Calbelia.Pen.MyPenDocuments {
 
 		private int CreateEmbeddedTagsSubMenu(int idCmdFirst, string filename) {
 			int item = ShellAPI.CreatePopupMenu();
-			// Ids start at 32, the same value as EmbeddedTagsFirstId, so they sit above the action
-			// ids (16 to 31).
-			int id = 32;
+			// Ids start at EmbeddedTagsFirstId, so they sit above the action ids (16 to 31).
+			int id = EmbeddedTagsFirstId;
 
 			//add in the PopupMenu
 			MENUITEMINFO mii = new MENUITEMINFO();
@@ -296,7 +295,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 				// Drops the trailing space left after the last quoted name; with no files this
 				// throws and the catch shows the error.
 				nFiles = nFiles.Substring(0, nFiles.Length - 1);
-				INVOKECOMMANDINFO ici = (INVOKECOMMANDINFO)Marshal.PtrToStructure(pici, Type.GetType("Calbelia.ShellExt.INVOKECOMMANDINFO"));
+				INVOKECOMMANDINFO ici = (INVOKECOMMANDINFO)Marshal.PtrToStructure(pici, typeof(INVOKECOMMANDINFO));
 				// Verb ranges select the handler: below 16 the main items, 16 to 31 the actions
 				// submenu, 32 and up the tags submenu.
 				if (ici.verb < ActionsFirstId) {
@@ -353,7 +352,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 			try{
 				m_dataObject = null;
 				
-				if (lpdobj != (System.IntPtr)0) {
+				if (lpdobj != IntPtr.Zero) {
 					m_dataObject = (IDataObject)Marshal.GetObjectForIUnknown(lpdobj);
 
 					FORMATETC fmt = new FORMATETC();
