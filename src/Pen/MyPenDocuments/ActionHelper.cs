@@ -48,11 +48,11 @@ namespace Calbelia.Pen.MyPenDocuments
 			return ret;
 		}
 		// static because used by Activity.cs
-		public static void DoAction( RuleConst.ActionEnum action, string[] m_nFiles )
+		public static void DoAction( RuleConst.ActionEnum action, string[] files )
 		{
 			string arg = Convert.ToInt32(RuleConst.ProcessActionMode.FromContextMenu).ToString() 
 				+" "+Convert.ToInt32( action).ToString();
-			foreach( string s in m_nFiles )
+			foreach( string s in files )
 			{
 				arg+=" "+QuoteArgument( s );
 			}

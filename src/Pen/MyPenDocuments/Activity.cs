@@ -17,7 +17,7 @@ using Security = Calbelia.Windows.Security;
 
 namespace Calbelia.Pen.MyPenDocuments
 {
-	public class ExplorerObj : Calbelia.Windows.Security.IObjectSafety
+	public class ExplorerObj : IObjectSafety
 	{
 		const string guidval="{C2A94D75-707A-4041-AC1A-64AB73B8F030}";
 		private object m_objfiles =null;
@@ -58,7 +58,7 @@ namespace Calbelia.Pen.MyPenDocuments
 				int cnt = (int)m_objfiles.GetType().InvokeMember( "Count", BindingFlags.GetProperty, null, m_objfiles, null );
 				if ( cnt>0 )
 				{
-					string [] filelist = new string[(uint)cnt];
+					string [] filelist = new string[cnt];
 					for( int i=0; i<cnt; i++ )
 					{
 						object[] args = new object[1];
@@ -405,7 +405,7 @@ namespace Calbelia.Pen.MyPenDocuments
 							FileData [] temp;
 							if (FilesData != null)
 							{
-								temp = new FileData[(uint)(FilesData.Length+1)];
+								temp = new FileData[FilesData.Length+1];
 								FilesData.CopyTo(temp,0);
 							}
 							else
@@ -417,7 +417,7 @@ namespace Calbelia.Pen.MyPenDocuments
 						DateTime lastpen = System.IO.File.GetLastWriteTime(columnData.wszFile);
 						FileData thefile;
 						// if new element or must update
-						if(bNewfile || ((FileData)FilesData.GetValue(i)).LastWrite!=lastpen.ToString())
+						if(bNewfile || FilesData[i].LastWrite!=lastpen.ToString())
 						{
 							thefile = new FileData();
 							RuleConst.ActionEnum actionFile;
@@ -447,7 +447,7 @@ namespace Calbelia.Pen.MyPenDocuments
 						}
 						else
 						{
-							thefile = (FileData)FilesData.GetValue(i);
+							thefile = FilesData[i];
 						}
 						switch ( scid.pid )
 						{

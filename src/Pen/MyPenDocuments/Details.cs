@@ -38,7 +38,7 @@ namespace Calbelia.Pen.MyPenDocuments
 				if( DetailsViewPB.Image != null )
 					DetailsViewPB.Image.Dispose();
 				DetailsViewPB.Image = null;
-				if(System.IO.Path.GetExtension(pszFileName).ToLower() == ".pen".ToLower())
+				if(System.IO.Path.GetExtension(pszFileName).ToLower() == ".pen")
 				{
 					DetailsViewPB.Image = new Bitmap(DetailsViewPB.Width,DetailsViewPB.Height);
 					Graphics graphic = Graphics.FromImage(DetailsViewPB.Image);
