@@ -14,6 +14,8 @@ namespace Calbelia.Pen.MyPenDocuments {
     [ComVisible(true), Guid("BCE7ED9F-8585-48d1-88FA-0502943CE563")]
     public class InfoTip : PersistFile, IQueryInfo, IObjectSafety {
 		const string guid = "{BCE7ED9F-8585-48d1-88FA-0502943CE563}";
+		// IID_IQueryInfo: the shellex key Explorer looks up for infotip handlers.
+		private const string REG_INFOTIP = "penfile\\shellex\\{00021500-0000-0000-c000-000000000046}";
 
 		private LDocument thedoc;
 
@@ -211,9 +213,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 
 				// register
 				RegistryKey key = Registry.ClassesRoot;
-				// This GUID is IID_IQueryInfo, the shellex key Explorer looks up for infotip
-				// handlers.
-				RegistryKey key2 = key.CreateSubKey("penfile\\shellex\\{00021500-0000-0000-c000-000000000046}");
+				RegistryKey key2 = key.CreateSubKey(REG_INFOTIP);
 				key2.SetValue("", guid);
 				key2.Close();
 			}catch(Exception e){
@@ -222,7 +222,7 @@ namespace Calbelia.Pen.MyPenDocuments {
 		[ComUnregisterFunction]
 		private static void UnregisterServer(string registryKey){
 			ShellAPI.RemoveShellExtApprovale(guid);
-			Registry.ClassesRoot.DeleteSubKey("penfile\\shellex\\{00021500-0000-0000-c000-000000000046}", false);
+			Registry.ClassesRoot.DeleteSubKey(REG_INFOTIP, false);
 		}
 	}
 }
